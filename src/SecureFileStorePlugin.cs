@@ -75,12 +75,11 @@ namespace Torritix.TechHub.DataManager
             {
                 _log.Trace($"{nameof(SecureFileStorePlugin)} obtained the initialized Data Store Plugin");
                 _dataStorePlugin = _pluginHelper.GetPlugin<IDataStorePlugin>();
-                // Start is signalled before the folders exist. If creating a folder fails, the
-                // exception is logged here and not passed on, while waiting callers have already
-                // been released.
-                _notificationSupport.SignalInitialization();
+                // Start is signalled only once both folders exist. If creating a folder fails, the
+                // exception is logged here and not passed on, and the plug-in is not started.
                 CreateDirectory(KnownFolders.SecureStore);
                 CreateDirectory(KnownFolders.Clients);
+                _notificationSupport.SignalInitialization();
             }
             catch (Exception e)
             {
@@ -145,6 +144,9 @@ namespace Torritix.TechHub.DataManager
                 // The linked source lets either the caller or plugin stop cancel the operation.
                 using var cts = GetLinkedCancellationTokenSource(ct);
                 await _notificationSupport.WaitForStartAsync(cts.Token);
+                // A cleanup pass that ran between the move and the insert would find the file
+                // untracked and delete it, so the store holds the cleanup lock until the row is in.
+                using var _ = await _doCleanupExecuting.DisposableWaitAsync(cts.Token);
                 // The move runs before the insert, so a row is never written for a file that did
                 // not reach the store. The cost is the rollback in the catch below.
                 await MoveFileAsync(path, targetPath, cts.Token);
@@ -354,11 +356,10 @@ namespace Torritix.TechHub.DataManager
                     {
                         Directory.CreateDirectory(targetDirectoryPath);
                     }
-                    // CreateNew throws if the target already exists. A repeated store of one ID
-                    // fails before the source is deleted. A second retrieve of the same file for
-                    // the same app also fails until the copy is removed, which happens after 30
-                    // days.
-                    using var targetStream = new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write, FileShare.Read, 4096, useAsync: true);
+                    // A move into the store uses CreateNew, which throws if the target already
+                    // exists, so a repeated store of one ID fails before the source is deleted. A
+                    // copy for a client overwrites an earlier copy of the same file for that app.
+                    using var targetStream = new FileStream(targetPath, deleteSource ? FileMode.CreateNew : FileMode.Create, FileAccess.Write, FileShare.Read, 4096, useAsync: true);
                     await sourceStream.CopyToAsync(targetStream, ct);
                     await sourceStream.FlushAsync();
                 }
@@ -503,7 +504,7 @@ namespace Torritix.TechHub.DataManager
             try
             {
                 _log.Trace($"{nameof(DoCleanupAsync)}");
-                // This keeps two cleanup passes from overlapping.
+                // This keeps two cleanup passes, or a pass and a store, from overlapping.
                 using var _ = await _doCleanupExecuting.DisposableWaitAsync(ct);
                 var records = await ReadRecordsAsync(ct);
                 await DeleteExpiredAsync(records, ct);
@@ -553,7 +554,6 @@ namespace Torritix.TechHub.DataManager
                     {
                         await DeleteAsync(record, ct);
                         _log.Trace($"Successfully deleted {record} from the Secure Store table.");
-                        return;
                     }
                     finally
                     {
