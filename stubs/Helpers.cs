@@ -20,11 +20,12 @@ namespace Torritix.TechHub.Sdk.Common.Utilities.Helpers
             _plugin = agent.GetPlugin(pluginType) as IAgentPlugin
                 ?? throw new InvalidOperationException($"The agent has no {pluginType.Name} plug-in.");
             _plugin.InitializationStateNotification += (s, e) => onStateChanged(e);
+            var state = _plugin.GetCurrentInitializationStateAsync();
             // The caller is still in its constructor, so a dependency that is already initialized
             // is handed on from the thread pool.
             _ = Task.Run(async () =>
             {
-                if (await _plugin.GetCurrentInitializationStateAsync() == InitializationState.Initialized)
+                if (await state == InitializationState.Initialized)
                 {
                     log.Trace($"{pluginType.Name} is already initialized.");
                     onStateChanged(new InitializationStateEventArgs(InitializationState.Initialized));
