@@ -1,6 +1,5 @@
 using Torritix.Client.Framework;
 using Torritix.TechHub.Common;
-using Torritix.TechHub.DataManager;
 using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Exceptions.DataManager;
