@@ -2,6 +2,7 @@
 // Microsoft.Data.Sqlite, with every value stored as text.
 using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
+using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Torritix.TechHub.Sdk.Exceptions.DataManager;
@@ -31,7 +32,7 @@ namespace Torritix.TechHub.DataManager
             _connectionString = connectionString;
             _schemaFiles = schemaFiles;
             _notificationSupport = new InitializationNotificationSupport(this, DtpLog.Create(Name), () => true);
-            _notificationSupport.InitializationStateNotification += (s, e) => InitializationStateNotification?.Invoke(s, e);
+            _notificationSupport.InitializationStateNotification += (s, e) => InitializationStateNotification.SafeInvoke(s, e);
         }
 
         public event EventHandler<InitializationStateEventArgs>? InitializationStateNotification;

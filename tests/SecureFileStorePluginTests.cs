@@ -24,6 +24,7 @@ namespace Torritix.TechHub.DataManager.Tests
     public sealed class SecureFileStorePluginTests : IDisposable
     {
         private static readonly TimeSpan Bound = TimeSpan.FromSeconds(5);
+        private static readonly string SchemaFile = Path.Combine(AppContext.BaseDirectory, "SecureFiles.sql");
         private readonly string _root = Directory.CreateTempSubdirectory("SecureFileStoreTests").FullName;
         private readonly string _connectionString;
         private readonly DataStorePlugin _dataStore;
@@ -34,7 +35,7 @@ namespace Torritix.TechHub.DataManager.Tests
         {
             Environment.SetEnvironmentVariable("TECHHUB_DATA", _root);
             _connectionString = $"Data Source={Path.Combine(_root, "DataStore.db")}";
-            _dataStore = new DataStorePlugin(_connectionString, Path.Combine(AppContext.BaseDirectory, "SecureFiles.sql"));
+            _dataStore = new DataStorePlugin(_connectionString, SchemaFile);
             _plugin = new SecureFileStorePlugin(new Agent(_dataStore));
         }
 
@@ -163,7 +164,7 @@ namespace Torritix.TechHub.DataManager.Tests
         [Fact]
         public async Task Cleanup_AtStartRemovesExpiredUntrackedAndOldCopiesOnly()
         {
-            Execute(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "SecureFiles.sql")));
+            Execute(File.ReadAllText(SchemaFile));
             Directory.CreateDirectory(KnownFolders.SecureStore);
             var clients = Directory.CreateDirectory(Path.Combine(KnownFolders.Clients, "app")).FullName;
             foreach (var (id, deleteOn) in new[] { ("expired1", Past()), ("expired2", Past()), ("valid", DateTimeOffset.UtcNow.AddHours(1).ToString("O")) })
