@@ -230,9 +230,11 @@ namespace Torritix.TechHub.DataManager
         {
             try
             {
+                using var cts = GetLinkedCancellationTokenSource(ct);
+                await _notificationSupport.WaitForStartAsync(cts.Token);
                 // The record exception also covers expiry. An expired file that is still on disk
                 // therefore reports as absent, just like a missing row or a missing file.
-                var (recordData, recordException) = await TryGetRecordAsync(fileId, ct);
+                var (recordData, recordException) = await TryGetRecordAsync(fileId, cts.Token);
                 if (recordException is not null)
                 {
                     return false;

@@ -148,9 +148,15 @@ namespace Torritix.TechHub.DataManager.Tests
         }
 
         [Fact]
-        public async Task Exists_IsFalseForAnUnknownIdAnExpiredRowAndAMissingFile()
+        public async Task Exists_WaitsForStartAndIsFalseForAnUnknownIdAnExpiredRowAndAMissingFile()
         {
+            Execute(File.ReadAllText(SchemaFile));
+            Directory.CreateDirectory(KnownFolders.SecureStore);
+            Execute("INSERT INTO SecureFiles VALUES ('stored', 'a.txt', @p0, @p1, @p1)", _root, DateTimeOffset.UtcNow.AddHours(1).ToString("O"));
+            File.WriteAllText(Path.Combine(KnownFolders.SecureStore, "stored"), "stored");
+            var existsBeforeStart = _plugin.FileExistsAsync(new SecureFileId("stored"), default);
             Start();
+            Assert.True(await existsBeforeStart.WaitAsync(Bound));
             var expired = await StoreAsync(NewFile("expired.txt"));
             var missing = await StoreAsync(NewFile("missing.txt"));
             Execute("UPDATE SecureFiles SET DeleteOn = @p0 WHERE FileId = @p1", Past(), expired.ToString());
