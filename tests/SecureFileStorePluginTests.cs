@@ -150,10 +150,7 @@ namespace Torritix.TechHub.DataManager.Tests
         [Fact]
         public async Task Exists_WaitsForStartAndIsFalseForAnUnknownIdAnExpiredRowAndAMissingFile()
         {
-            Execute(File.ReadAllText(SchemaFile));
-            Directory.CreateDirectory(KnownFolders.SecureStore);
-            Execute("INSERT INTO SecureFiles VALUES ('stored', 'a.txt', @p0, @p1, @p1)", _root, DateTimeOffset.UtcNow.AddHours(1).ToString("O"));
-            File.WriteAllText(Path.Combine(KnownFolders.SecureStore, "stored"), "stored");
+            AddStoredFile("stored", DateTimeOffset.UtcNow.AddHours(1).ToString("O"));
             var existsBeforeStart = _plugin.FileExistsAsync(new SecureFileId("stored"), default);
             Start();
             Assert.True(await existsBeforeStart.WaitAsync(Bound));
@@ -170,13 +167,10 @@ namespace Torritix.TechHub.DataManager.Tests
         [Fact]
         public async Task Cleanup_AtStartRemovesExpiredUntrackedAndOldCopiesOnly()
         {
-            Execute(File.ReadAllText(SchemaFile));
-            Directory.CreateDirectory(KnownFolders.SecureStore);
             var clients = Directory.CreateDirectory(Path.Combine(KnownFolders.Clients, "app")).FullName;
             foreach (var (id, deleteOn) in new[] { ("expired1", Past()), ("expired2", Past()), ("valid", DateTimeOffset.UtcNow.AddHours(1).ToString("O")) })
             {
-                Execute("INSERT INTO SecureFiles VALUES (@p0, 'a.txt', @p1, @p2, @p2)", id, _root, deleteOn);
-                File.WriteAllText(Path.Combine(KnownFolders.SecureStore, id), id);
+                AddStoredFile(id, deleteOn);
             }
             File.WriteAllText(Path.Combine(KnownFolders.SecureStore, "untracked"), "untracked");
             var oldCopy = Path.Combine(clients, "old.txt");
@@ -226,6 +220,15 @@ namespace Torritix.TechHub.DataManager.Tests
             var fileId = new SecureFileId(Guid.NewGuid().ToString());
             await _plugin.StoreFileAsync(fileId, path, retention ?? TimeSpan.FromHours(1), default);
             return fileId;
+        }
+
+        // Writes a row and its file as an earlier run of the plug-in left them.
+        private void AddStoredFile(string id, string deleteOn)
+        {
+            Execute(File.ReadAllText(SchemaFile));
+            Directory.CreateDirectory(KnownFolders.SecureStore);
+            Execute("INSERT INTO SecureFiles VALUES (@p0, 'a.txt', @p1, @p2, @p2)", id, _root, deleteOn);
+            File.WriteAllText(Path.Combine(KnownFolders.SecureStore, id), id);
         }
 
         private static string StorePath(SecureFileId fileId) => Path.Combine(KnownFolders.SecureStore, fileId.ToString());
