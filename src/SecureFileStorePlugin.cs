@@ -120,7 +120,7 @@ namespace Torritix.TechHub.DataManager
         public void OnStopPlugin()
         {
             _log.Trace("OnStopPlugin: Stopping...");
-            using var d = new Disposable(() => _log.Trace("OnStopPlugin: Stopped."));
+            using var _ = new Disposable(() => _log.Trace("OnStopPlugin: Stopped."));
             // Cancelling ends the cleanup loop and makes any pending public call or wait throw
             // through its linked token.
             _tokenSource?.Cancel();
@@ -146,7 +146,7 @@ namespace Torritix.TechHub.DataManager
                 await _notificationSupport.WaitForStartAsync(cts.Token);
                 // A cleanup pass that ran between the move and the insert would find the file
                 // untracked and delete it, so the store holds the cleanup lock until the row is in.
-                using var _ = await _doCleanupExecuting.DisposableWaitAsync(cts.Token);
+                using var _ = await _cleanupLock.DisposableWaitAsync(cts.Token);
                 // The move runs before the insert, so a row is never written for a file that did
                 // not reach the store. The cost is the rollback in the catch below.
                 await MoveFileAsync(path, targetPath, cts.Token);
@@ -261,7 +261,7 @@ namespace Torritix.TechHub.DataManager
         static readonly TimeSpan RetrievedFileMaxAge = TimeSpan.FromDays(30);
 
         #endregion
-        SemaphoreSlim _doCleanupExecuting = new(1, 1);
+        SemaphoreSlim _cleanupLock = new(1, 1);
         private async Task<SecureFileRecord> GetRecordAsync(SecureFileId fileId, CancellationToken ct)
         {
             var (record, retrievalException) = await TryGetRecordAsync(fileId, ct);
@@ -323,8 +323,8 @@ namespace Torritix.TechHub.DataManager
         {
             // This reads the rows where the FileId column equals the given ID.
             var param = new[] { (await _dataStorePlugin!.CreateParameterAsync(Columns.FileId.Name, fileId, Columns.FileId.DbType, ct), "=") };
-            var fileStoreData = await GetSecureFilesDataTableAsync(ct);
-            var data = await _dataStorePlugin.ReadRecordByReferenceAsync(fileStoreData, param, null, ct);
+            var table = await GetSecureFilesDataTableAsync(ct);
+            var data = await _dataStorePlugin.ReadRecordByReferenceAsync(table, param, null, ct);
             return data.Tables?.Count is 1
                 ? data.Tables[0].Rows
                 : throw new DataStoreException("Error retrieving the Secure File Store table.");
@@ -424,7 +424,7 @@ namespace Torritix.TechHub.DataManager
         {
             try
             {
-                return await _dataStorePlugin!.CreateRecordByReferenceAsync(await GetSecureFilesDataTableAsync(ct), await CreateParameters(record, ct), ct);
+                return await _dataStorePlugin!.CreateRecordByReferenceAsync(await GetSecureFilesDataTableAsync(ct), await CreateParametersAsync(record, ct), ct);
             }
             catch (Exception e)
             {
@@ -476,7 +476,7 @@ namespace Torritix.TechHub.DataManager
                 throw new ArgumentException("File path contains one or more links.", nameof(path));
             }
         }
-        private async Task<IDbDataParameter[]> CreateParameters(SecureFileRecord record, CancellationToken ct)
+        private async Task<IDbDataParameter[]> CreateParametersAsync(SecureFileRecord record, CancellationToken ct)
         {
             var fileIdParameter = await _dataStorePlugin!.CreateParameterAsync(Columns.FileId.Name, record.FileId, Columns.FileId.DbType, ct);
             var filenameParameter = await _dataStorePlugin.CreateParameterAsync(Columns.Filename.Name, record.Filename, Columns.Filename.DbType, ct);
@@ -507,7 +507,7 @@ namespace Torritix.TechHub.DataManager
             {
                 _log.Trace($"{nameof(DoCleanupAsync)}");
                 // This keeps two cleanup passes, or a pass and a store, from overlapping.
-                using var _ = await _doCleanupExecuting.DisposableWaitAsync(ct);
+                using var _ = await _cleanupLock.DisposableWaitAsync(ct);
                 var records = await ReadRecordsAsync(ct);
                 await DeleteExpiredAsync(records, ct);
                 // The records list is read once, before the expired rows are deleted. Files of
