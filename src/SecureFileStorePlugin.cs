@@ -83,7 +83,7 @@ namespace Torritix.TechHub.DataManager
             }
             catch (Exception e)
             {
-                _log.Error($"An exception occurred while processing the Data Store Plugin initialized notification").Debug(e);
+                _log.Error("An exception occurred while processing the Data Store Plugin initialized notification").Debug(e);
             }
         }
         void CreateDirectory(string name)
@@ -105,7 +105,7 @@ namespace Torritix.TechHub.DataManager
             new()
             {
                 PluginName = Name,
-                PluginGuid = global::Torritix.TechHub.Common.PluginInformation.DataManager.SecureFileStorePlugin.Guid,
+                PluginGuid = Torritix.TechHub.Common.PluginInformation.DataManager.SecureFileStorePlugin.Guid,
                 PluginVersion = "2.2.2.7456",
                 PluginDescription = Description,
                 PluginEnabled = true,
@@ -123,8 +123,8 @@ namespace Torritix.TechHub.DataManager
             using var _ = new Disposable(() => _log.Trace("OnStopPlugin: Stopped."));
             // Cancelling ends the cleanup loop and makes any pending public call or wait throw
             // through its linked token.
-            _tokenSource?.Cancel();
-            _tokenSource?.Dispose();
+            _tokenSource.Cancel();
+            _tokenSource.Dispose();
         }
 
         private CancellationTokenSource GetLinkedCancellationTokenSource(CancellationToken ct) =>
@@ -234,7 +234,7 @@ namespace Torritix.TechHub.DataManager
                 await _notificationSupport.WaitForStartAsync(cts.Token);
                 // The record exception also covers expiry. An expired file that is still on disk
                 // therefore reports as absent, just like a missing row or a missing file.
-                var (recordData, recordException) = await TryGetRecordAsync(fileId, cts.Token);
+                var (_, recordException) = await TryGetRecordAsync(fileId, cts.Token);
                 if (recordException is not null)
                 {
                     return false;
@@ -463,7 +463,7 @@ namespace Torritix.TechHub.DataManager
             {
                 throw new ArgumentOutOfRangeException(nameof(retention), $"Must be shorter than {MaximumRetention.TotalDays} days.");
             }
-            ArgumentNullException.ThrowIfNull(path, nameof(path));
+            ArgumentNullException.ThrowIfNull(path);
             var fileInfo = new FileInfo(path);
             if (!fileInfo.Exists)
             {
@@ -505,7 +505,7 @@ namespace Torritix.TechHub.DataManager
         {
             try
             {
-                _log.Trace($"{nameof(DoCleanupAsync)}");
+                _log.Trace(nameof(DoCleanupAsync));
                 // This keeps two cleanup passes, or a pass and a store, from overlapping.
                 using var _ = await _cleanupLock.DisposableWaitAsync(ct);
                 var records = await ReadRecordsAsync(ct);
@@ -588,7 +588,7 @@ namespace Torritix.TechHub.DataManager
                 }
                 catch (Exception e)
                 {
-                    _log.Error($"Deleting retrieved secured file.").Debug(e, file);
+                    _log.Error("Deleting retrieved secured file.").Debug(e, file);
                 }
             }
         }
